@@ -548,7 +548,7 @@ namespace NeoXAnimeStandaloneSetup {
         }
         // A mismatch throws before extraction starts. The finally block in Install then deletes
         // the work folder along with the bad archive.
-        if(!String.Equals(actual,"79387592084167279fd579df8af0c3c3d9e1c37d90ceaced97de3765ccb4b608",StringComparison.OrdinalIgnoreCase))
+        if(!String.Equals(actual,PayloadDigest.Sha256,StringComparison.OrdinalIgnoreCase))
           throw new InvalidDataException("Payload integrity check failed. Download the installer again.");
       }
     }

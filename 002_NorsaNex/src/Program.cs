@@ -8,7 +8,7 @@ using Microsoft.Win32;
 namespace NorsaNex {
   static class Program {
     const int MoveFileDelayUntilReboot = 0x00000004;
-    const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\BrileTia Stream";
+    const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\NeoX Stream";
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     static extern bool MoveFileEx(string existingFile, string newFile, int flags);
 
@@ -103,13 +103,13 @@ namespace NorsaNex {
         // folder.
         foreach (string parent in protectedParents) if (IsInsideOrEqual(parent, full)) return false;
         string manifest = Path.Combine(full, "install.json");
-        string serverExe = Path.Combine(full, "Site", "BrileTia Stream.exe");
-        string uninstaller = Path.Combine(full, "Uninstall BrileTia Stream.exe");
+        string serverExe = Path.Combine(full, "Site", "NeoX Stream.exe");
+        string uninstaller = Path.Combine(full, "Uninstall NeoX Stream.exe");
         if (!File.Exists(manifest) || !File.Exists(serverExe) || !File.Exists(uninstaller)) return false;
 
         string text = File.ReadAllText(manifest, System.Text.Encoding.UTF8);
         // An ordinal substring match, so the manifest must use exactly this spacing and casing.
-        return text.IndexOf("\"product\": \"BrileTia Stream\"", StringComparison.Ordinal) >= 0;
+        return text.IndexOf("\"product\": \"NeoX Stream\"", StringComparison.Ordinal) >= 0;
       } catch { return false; }
     }
 
@@ -166,13 +166,13 @@ namespace NorsaNex {
         Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory),
         Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)
       };
-      foreach (string desktop in desktops) TryDeleteFile(Path.Combine(desktop, "BrileTia Stream.lnk"));
+      foreach (string desktop in desktops) TryDeleteFile(Path.Combine(desktop, "NeoX Stream.lnk"));
 
       string[] roots = new string[] {
         Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms),
         Environment.GetFolderPath(Environment.SpecialFolder.Programs)
       };
-      foreach (string root in roots) TryDeleteDirectory(Path.Combine(root, "BrileTia Stream"));
+      foreach (string root in roots) TryDeleteDirectory(Path.Combine(root, "NeoX Stream"));
     }
 
     static void TryDeleteFile(string path) {

@@ -26,7 +26,7 @@ namespace MelnoVan {
             public string MoviesRoot { get; set; }
         }
         private const int DefaultPort = 8427;
-        private const string ProductName = "BrileTia Stream";
+        private const string ProductName = "NeoX Stream";
         private const string ServerBuild = "2026.08.18.03-cast-smb-speed";
         private const string CurrentVersion = "4.1.65";
         private const string ReleaseEndpoint = "https://updates.example/api/release";
@@ -598,7 +598,7 @@ namespace MelnoVan {
                 // named data/instance-token.
                 if (!File.Exists(Path.Combine(folder, "server.js")) ||
                     !File.Exists(Path.Combine(folder, "runtime", "node.exe")) ||
-                    !File.Exists(Path.Combine(folder, "BrileTia Stream.exe"))) {
+                    !File.Exists(Path.Combine(folder, "NeoX Stream.exe"))) {
                     return false;
                 }
                 string tokenFile = Path.Combine(folder, "data", "instance-token");
@@ -1219,15 +1219,15 @@ namespace MelnoVan {
         }
 
         public static void CreateShortcut(string siteDir) {
-            string executable = Path.Combine(siteDir, "BrileTia Stream.exe");
+            string executable = Path.Combine(siteDir, "NeoX Stream.exe");
             if (!File.Exists(executable)) {
                 return;
             }
-            string icon = Path.Combine(siteDir, "public", "img", "BrileTiaAnime-shortcut-white.ico");
+            string icon = Path.Combine(siteDir, "public", "img", "NeoXAnime-shortcut-white.ico");
             string currentUserDesktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             string publicDesktop = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory);
-            string publicShortcut = Path.Combine(publicDesktop, "BrileTia Stream.lnk");
-            string currentShortcut = Path.Combine(currentUserDesktop, "BrileTia Stream.lnk");
+            string publicShortcut = Path.Combine(publicDesktop, "NeoX Stream.lnk");
+            string currentShortcut = Path.Combine(currentUserDesktop, "NeoX Stream.lnk");
             // The all-users shortcut takes precedence, so a personal one would only show a second
             // icon. The equality check stops it from deleting the shared shortcut when both
             // desktop folders resolve to the same place.
@@ -1248,7 +1248,7 @@ namespace MelnoVan {
 
         private static void TryRepairShortcut(string shortcutPath, string executable, string siteDir, string icon) {
             try {
-                BrileTiaShortcutSupport.WindowsShortcut.Save(shortcutPath, executable, "--start", siteDir, icon, ProductName);
+                NeoXShortcutSupport.WindowsShortcut.Save(shortcutPath, executable, "--start", siteDir, icon, ProductName);
             } catch {
             }
         }

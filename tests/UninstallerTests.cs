@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace Program.Tests {
+    public sealed class UninstallerTests : IDisposable {
+        private readonly string home = Support.NewFolder();
+
+        public UninstallerTests() {
+            Support.ForgetRegistration();
+        }
+
+        public void Dispose() {
+            Support.ForgetRegistration();
+            Support.Delete(home);
+        }
+
+        [Fact]
+        public void QuietUninstallRemovesTheInstallAndItsRegistryEntry() {
+            string root = Support.Install(home, Support.FreePort());
+            Support.Run(Path.Combine(root, "Uninstall NeoX Stream.exe"), "--quiet");
+            Assert.True(Support.WaitFor(() => !Directory.Exists(root)), "the install folder is still there");
+            Assert.Null(Support.RegisteredInstallLocation());
+        }
+
+        [Fact]
+        public void UninstallRefusesAFolderThatIsNotAnInstall() {
+            string root = Support.Install(home, Support.FreePort());
+            File.Delete(Path.Combine(root, "install.json"));
+            Support.Run(Path.Combine(root, "Uninstall NeoX Stream.exe"), "--quiet");
+            Assert.True(File.Exists(Path.Combine(root, "Site", "NeoX Stream.exe")));
+            Assert.Equal(root, Support.RegisteredInstallLocation());
+        }
+
+        [Fact]
+        public void UninstallLeavesTheRegistryEntryOfAnotherInstall() {
+            string registered = Support.Install(home, Support.FreePort());
+            string copy = Path.Combine(home, "Copy");
+            foreach (string file in Directory.GetFiles(registered, "*", SearchOption.AllDirectories)) {
+                string target = copy + file.Substring(registered.Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            Support.Run(Path.Combine(copy, "Uninstall NeoX Stream.exe"), "--quiet");
+            Assert.True(Support.WaitFor(() => !Directory.Exists(copy)), "the copy is still there");
+            Assert.True(Directory.Exists(registered));
+            Assert.Equal(registered, Support.RegisteredInstallLocation());
+        }
+    }
+}
