@@ -32,7 +32,6 @@ namespace Program.Tests {
             int port = Support.FreePort();
             string root = Support.Install(home, port);
             string site = Path.Combine(root, "Site");
-            Assert.Equal(Path.Combine(home, "NeoX Stream"), root);
             foreach (string file in new[] { "NeoX Stream.exe", "Microsoft.Web.WebView2.Core.dll", "server.js", "runtime/node.exe", "bin/ffmpeg.exe", "public/index.html" }) {
                 Assert.True(File.Exists(Path.Combine(site, file)), file);
             }

@@ -41,9 +41,9 @@ namespace Program.Tests {
         }
 
         // Installs as the setup window does: the validated folder, then Install. Returns the root.
-        public static string Install(string home, int port, string folder = "NeoX Stream") {
+        public static string Install(string home, int port) {
             LibrarySelection libraries = Libraries(home);
-            NeoXAnimeStandaloneSetup.Program.InstallRoot = Installer.ValidateInstallLocation(Path.Combine(home, folder), libraries);
+            NeoXAnimeStandaloneSetup.Program.InstallRoot = Installer.ValidateInstallLocation(Path.Combine(home, "NeoX Stream"), libraries);
             Installer.Install(status => { }, port, 0, libraries);
             return NeoXAnimeStandaloneSetup.Program.InstallRoot;
         }

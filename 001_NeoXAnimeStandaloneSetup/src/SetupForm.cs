@@ -15,7 +15,7 @@ namespace NeoXAnimeStandaloneSetup {
       Text="NeoX Stream Setup";
       RightToLeft=RightToLeft.Yes;RightToLeftLayout=true;
       FormBorderStyle=FormBorderStyle.FixedDialog;MaximizeBox=false;StartPosition=FormStartPosition.CenterScreen;
-      ClientSize=new Size(680,290);
+      ClientSize=new Size(680,250);
       layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
       layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
       layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
