@@ -57,11 +57,9 @@ namespace NeoXAnimeStandaloneSetup {
       if(!Installer.TryValidatePortChoice(selectedPort,out portError)){status.Text=portError;return;}
       install.Enabled=false;
       Task.Run(()=>Installer.Install(text=>BeginInvoke((Action)(()=>status.Text=text)),selectedPort,previousPort,libraries)).ContinueWith(task=>{
-        try{
-          if(task.Exception!=null)throw task.Exception.GetBaseException();
-          Installer.Launch(previousPort);
-          Close();
-        }catch(Exception ex){status.Text=ex.Message;install.Enabled=task.Exception!=null;}
+        if(task.Exception!=null){status.Text=task.Exception.GetBaseException().Message;install.Enabled=true;return;}
+        try{Installer.Launch(previousPort);Close();}
+        catch(Exception ex){status.Text=ex.Message;}
       },TaskScheduler.FromCurrentSynchronizationContext());
     }
   }
