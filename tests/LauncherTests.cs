@@ -21,16 +21,18 @@ namespace Program.Tests {
             Support.Delete(Path.Combine(Support.Bin, "data"));
         }
 
-        [Fact]
-        public void StartRunsTheServerAndHandsThePageToTheBrowser() {
+        [Theory]
+        [InlineData("--start", "/", "#/")]
+        [InlineData("--guide", "/cinema/", "#/guide")]
+        public void StartRunsTheServerAndHandsThePageToTheBrowser(string argument, string path, string fragment) {
             int port = Support.FreePort();
             string site = Path.Combine(Support.Install(home, port), "Site");
             string log = Path.Combine(home, "browser.log");
-            Support.Run(Path.Combine(site, "NeoX Stream.exe"), "--start", "BROWSER_LOG", log);
+            Support.Run(Path.Combine(site, "NeoX Stream.exe"), argument, "BROWSER_LOG", log);
             Assert.True(Support.Running(Support.ServerPid(site)));
             Assert.True(Launcher.RunningBrileTiaDetected(site));
             Assert.True(Support.WaitFor(() => File.Exists(log)), "the browser was not opened");
-            Assert.Matches(@"^200 http://localhost:" + port + @"/\?build=2026\.08\.18\.03-cast-smb-speed&refresh=\d+#/$", File.ReadAllText(log).Trim());
+            Assert.Matches(@"^200 http://localhost:" + port + path + @"\?build=2026\.08\.18\.03-cast-smb-speed&refresh=\d+" + fragment + "$", File.ReadAllText(log).Trim());
         }
 
         [Fact]

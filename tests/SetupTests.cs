@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Windows.Forms;
 using NeoXAnimeStandaloneSetup;
 using Xunit;
 using Setup = NeoXAnimeStandaloneSetup.Program;
@@ -45,6 +47,16 @@ namespace Program.Tests {
             Assert.Contains("\"product\": \"NeoX Stream\"", File.ReadAllText(Path.Combine(root, "install.json")));
             Assert.Equal(root, Support.RegisteredInstallLocation());
             Assert.Empty(Directory.GetDirectories(home, ".NeoX-Stream-Setup-*"));
+        }
+
+        [Fact]
+        public void SetupWindowShowsTheLibraryFoldersOfTheInstall() {
+            Support.Install(home, Support.FreePort());
+            LibrarySelection libraries = Support.Libraries(home);
+            using (SetupForm form = new SetupForm()) {
+                string[] boxes = form.Controls[0].Controls.OfType<TextBox>().Select(box => box.Text).ToArray();
+                Assert.Equal(new[] { libraries.AnimeSeries, libraries.AnimeMovies, libraries.CinemaMovies, libraries.CinemaSeries }, boxes.Skip(1).Take(4));
+            }
         }
 
         [Fact]

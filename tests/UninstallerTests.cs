@@ -18,9 +18,13 @@ namespace Program.Tests {
         [Fact]
         public void QuietUninstallRemovesTheInstallAndItsRegistryEntry() {
             string root = Support.Install(home, Support.FreePort());
+            string site = Path.Combine(root, "Site");
+            Support.Run(Path.Combine(site, "NeoX Stream.exe"), "--start", "BROWSER_LOG", Path.Combine(home, "browser.log"));
+            int server = Support.ServerPid(site);
             Support.Run(Path.Combine(root, "Uninstall NeoX Stream.exe"), "--quiet");
             Assert.True(Support.WaitFor(() => !Directory.Exists(root)), "the install folder is still there");
             Assert.Null(Support.RegisteredInstallLocation());
+            Assert.True(Support.WaitFor(() => !Support.Running(server)), "the server is still running");
         }
 
         [Fact]

@@ -487,7 +487,7 @@ namespace NeoXAnimeStandaloneSetup {
       return 0;
     }
 
-    private static string JsonString(string json,string key) {
+    internal static string JsonString(string json,string key) {
       // This is a regex lookup, not a JSON parser. It returns the first "key": "..." string
       // anywhere in the text, including nested objects, and null when the key is absent.
       Match match=Regex.Match(json,"\\\""+Regex.Escape(key)+"\\\"\\s*:\\s*\\\"((?:\\\\.|[^\\\"])*)\\\"");

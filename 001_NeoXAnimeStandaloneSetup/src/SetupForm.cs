@@ -1,5 +1,7 @@
 using System;
 using System.Drawing;
+using System.IO;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -21,10 +23,13 @@ namespace NeoXAnimeStandaloneSetup {
       layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
       Program.InstallRoot=Installer.GetSuggestedInstallRoot();
       installFolder=AddRow("مجلد التثبيت • Install folder",Program.InstallRoot,true);
-      animeSeries=AddRow("مسلسلات الأنمي • Anime series","",true);
-      animeMovies=AddRow("أفلام الأنمي • Anime movies","",true);
-      cinemaMovies=AddRow("أفلام السينما • Cinema movies","",true);
-      cinemaSeries=AddRow("مسلسلات السينما • Cinema series","",true);
+      // The library folders of the suggested install are shown again, so an update keeps them.
+      string libraryFile=Path.Combine(Program.SiteDir,"data","library-config.json");
+      string libraryConfig=File.Exists(libraryFile)?File.ReadAllText(libraryFile,Encoding.UTF8):"";
+      animeSeries=AddRow("مسلسلات الأنمي • Anime series",Installer.JsonString(libraryConfig,"animeRoot"),true);
+      animeMovies=AddRow("أفلام الأنمي • Anime movies",Installer.JsonString(libraryConfig,"moviesRoot"),true);
+      cinemaMovies=AddRow("أفلام السينما • Cinema movies",Installer.JsonString(libraryConfig,"cinemaMoviesRoot"),true);
+      cinemaSeries=AddRow("مسلسلات السينما • Cinema series",Installer.JsonString(libraryConfig,"cinemaSeriesRoot"),true);
       // The port shown at start is also the previous port that Install and Launch hand over from.
       previousPort=Installer.ReadConfiguredPort();
       port=AddRow("المنفذ • Port",previousPort.ToString(),false);

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -19,6 +20,7 @@ namespace MelnoVan {
             }
             Controls.Add(view);
             view.NavigationCompleted += OnNavigationCompleted;
+            view.CreationProperties = new CoreWebView2CreationProperties { UserDataFolder = Path.Combine(baseDirectory, "data", "WebView2") };
             view.Source = new Uri(url);
         }
 
