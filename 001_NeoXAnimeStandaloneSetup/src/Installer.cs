@@ -114,8 +114,10 @@ namespace NeoXAnimeStandaloneSetup {
         StopOwnedServer(Program.SiteDir,previousPort);
         report("إغلاق نافذة NeoX Stream السابقة بأمان…");
         // The desktop launcher must exit before CleanExistingInstall deletes Site, or its locked
-        // files make the delete fail.
+        // files make the delete fail. So must the one of a registered install in another folder,
+        // before RemoveSupersededInstall deletes that folder.
         StopTrustedDesktopLauncher(Program.SiteDir);
+        if(!string.IsNullOrWhiteSpace(previousInstallRoot)&&!PathsEqual(previousInstallRoot,installRoot)&&IsNeoXInstallRoot(previousInstallRoot))StopTrustedDesktopLauncher(Path.Combine(previousInstallRoot,"Site"));
         report("تثبيت ملفات البرنامج…");
         Directory.CreateDirectory(installRoot);
         // Cleaning happens only after every old process is stopped and the payload is fully staged

@@ -63,9 +63,9 @@ namespace NorsaNex {
     }
 
     static void FinishUninstall(int parentPid, string installRoot) {
-      // Waiting for the parent to exit (up to 15 s) frees its executable file. If the parent is
-      // already gone, the lookup throws and the wait is skipped.
-      try { using (Process parent = Process.GetProcessById(parentPid)) parent.WaitForExit(15000); } catch {}
+      // Waiting for the parent to exit, which it does once its last dialog is closed, frees its
+      // executable file. If the parent is already gone, the lookup throws and the wait is skipped.
+      try { using (Process parent = Process.GetProcessById(parentPid)) parent.WaitForExit(); } catch {}
       // The root arrived on the command line, so it is checked again before anything is deleted.
       if (IsExpectedInstallRoot(installRoot)) {
         // Up to 12 attempts with 500 ms pauses between them gives about 5.5 s for file locks to
@@ -196,12 +196,12 @@ namespace NorsaNex {
           string exe = p.MainModule.FileName;
           string expectedNode = Path.Combine(siteDir, "runtime", "node.exe");
           // The process is only killed when its image is the bundled node.exe. A pid reused by an
-          // unrelated process is left running.
+          // unrelated process, or one whose image cannot be read, is left running.
           if (!string.Equals(Path.GetFullPath(exe), Path.GetFullPath(expectedNode), StringComparison.OrdinalIgnoreCase)) return;
           p.Kill();
           p.WaitForExit(5000);
         }
-      } catch (ArgumentException) { }
+      } catch (ArgumentException) { } catch (InvalidOperationException) { } catch (System.ComponentModel.Win32Exception) { }
     }
   }
 }
