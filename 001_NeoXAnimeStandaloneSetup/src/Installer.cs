@@ -90,7 +90,8 @@ namespace NeoXAnimeStandaloneSetup {
       string previousInstallRoot=ReadRegisteredInstallRoot();
       // A registered install in a different, genuine NeoX folder supplies its Site\data for
       // migration. A running legacy server found later replaces this choice.
-      if(!string.IsNullOrWhiteSpace(previousInstallRoot)&&!PathsEqual(previousInstallRoot,installRoot)&&IsNeoXInstallRoot(previousInstallRoot))migration=new LibraryMigration{SiteDir=Path.Combine(previousInstallRoot,"Site")};
+      bool otherRegisteredInstall=!string.IsNullOrWhiteSpace(previousInstallRoot)&&!PathsEqual(previousInstallRoot,installRoot)&&IsNeoXInstallRoot(previousInstallRoot);
+      if(otherRegisteredInstall)migration=new LibraryMigration{SiteDir=Path.Combine(previousInstallRoot,"Site")};
       string unique=Guid.NewGuid().ToString("N");
       // The work folder lives on the same volume as the install root and gets a fresh GUID name,
       // so parallel or leftover runs never collide.
@@ -117,7 +118,7 @@ namespace NeoXAnimeStandaloneSetup {
         // files make the delete fail. So must the one of a registered install in another folder,
         // before RemoveSupersededInstall deletes that folder.
         StopTrustedDesktopLauncher(Program.SiteDir);
-        if(!string.IsNullOrWhiteSpace(previousInstallRoot)&&!PathsEqual(previousInstallRoot,installRoot)&&IsNeoXInstallRoot(previousInstallRoot))StopTrustedDesktopLauncher(Path.Combine(previousInstallRoot,"Site"));
+        if(otherRegisteredInstall)StopTrustedDesktopLauncher(Path.Combine(previousInstallRoot,"Site"));
         report("تثبيت ملفات البرنامج…");
         Directory.CreateDirectory(installRoot);
         // Cleaning happens only after every old process is stopped and the payload is fully staged
