@@ -690,12 +690,12 @@ namespace MelnoVan {
                 }
                 string expectedNode = Path.Combine(candidate, "runtime", "node.exe");
                 string serverScript = Path.Combine(candidate, "server.js");
-                string commandScript;
+                string validatedExecutable;
                 // The candidate is accepted only when the executable is exactly
                 // <site>\runtime\node.exe and its first argument is exactly <site>\server.js.
                 if (!File.Exists(serverScript) || !PathsEqual(executable, expectedNode) ||
-                    !TryValidateNodeServerProcess(pid, serverScript, out commandScript) ||
-                    !PathsEqual(commandScript, expectedNode)) {
+                    !TryValidateNodeServerProcess(pid, serverScript, out validatedExecutable) ||
+                    !PathsEqual(validatedExecutable, expectedNode)) {
                     return false;
                 }
                 siteDir = NormalizePath(candidate);
@@ -973,18 +973,18 @@ namespace MelnoVan {
 
         private static bool OpenBrowser(string route) {
             string path = "/";
-            string query = route ?? "";
+            string fragment = route ?? "";
             // Only routes starting with "/" are split. "#/" keeps the root path and is appended
             // whole after the query string.
             if (!string.IsNullOrWhiteSpace(route) && route.StartsWith("/", StringComparison.Ordinal)) {
-                int queryStart = route.IndexOf('#');
-                path = queryStart < 0 ? route : route.Substring(0, queryStart);
-                query = queryStart < 0 ? "" : route.Substring(queryStart);
+                int fragmentStart = route.IndexOf('#');
+                path = fragmentStart < 0 ? route : route.Substring(0, fragmentStart);
+                fragment = fragmentStart < 0 ? "" : route.Substring(fragmentStart);
             }
             // The build and time values in the query make the window load the current build's page
             // instead of a cached one. The route's #fragment is appended after the query.
             string pageUrl = "http://localhost:" + Port + path + "?build=" + Uri.EscapeDataString(ServerBuild) + "&refresh=" + DateTime.UtcNow.Ticks;
-            string desktopUrl = pageUrl + "&desktop=1" + query;
+            string desktopUrl = pageUrl + "&desktop=1" + fragment;
             // Prefer the WebView2 runtime when it is installed; otherwise fall
             // back to Edge in app mode, then to the default browser.
             try {
@@ -1021,7 +1021,7 @@ namespace MelnoVan {
                 });
                 return false;
             }
-            string publicUrl = pageUrl + query;
+            string publicUrl = pageUrl + fragment;
             Process.Start(new ProcessStartInfo(publicUrl) { UseShellExecute = true });
             return false;
         }

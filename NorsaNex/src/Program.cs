@@ -103,9 +103,9 @@ namespace NorsaNex {
         // folder.
         foreach (string parent in protectedParents) if (IsInsideOrEqual(parent, full)) return false;
         string manifest = Path.Combine(full, "install.json");
-        string serverExe = Path.Combine(full, "Site", "NeoX Stream.exe");
+        string launcher = Path.Combine(full, "Site", "NeoX Stream.exe");
         string uninstaller = Path.Combine(full, "Uninstall NeoX Stream.exe");
-        if (!File.Exists(manifest) || !File.Exists(serverExe) || !File.Exists(uninstaller)) return false;
+        if (!File.Exists(manifest) || !File.Exists(launcher) || !File.Exists(uninstaller)) return false;
 
         string text = File.ReadAllText(manifest, System.Text.Encoding.UTF8);
         // An ordinal substring match, so the manifest must use exactly this spacing and casing.
