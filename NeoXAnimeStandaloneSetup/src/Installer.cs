@@ -359,8 +359,7 @@ namespace NeoXAnimeStandaloneSetup {
         using(HttpWebResponse response=(HttpWebResponse)request.GetResponse())
         using(StreamReader reader=new StreamReader(response.GetResponseStream(),Encoding.UTF8)){
           string json=reader.ReadToEnd();
-          InstanceInfo info=new InstanceInfo{Product=JsonString(json,"product")??"",SiteDir=JsonString(json,"siteDir")??"",Pid=JsonInt(json,"pid")};
-          return info;
+          return new InstanceInfo{Product=JsonString(json,"product")??"",SiteDir=JsonString(json,"siteDir")??"",Pid=JsonInt(json,"pid")};
         }
       } catch { return null; }
     }
@@ -378,8 +377,7 @@ namespace NeoXAnimeStandaloneSetup {
           string anime=JsonString(json,"anime")??JsonString(json,"animeRoot");
           string movies=JsonString(json,"movies")??JsonString(json,"moviesRoot");
           if(String.IsNullOrWhiteSpace(anime)||String.IsNullOrWhiteSpace(movies))return null;
-          LegacyInstance legacy=new LegacyInstance{AnimeRoot=anime,MoviesRoot=movies};
-          return legacy;
+          return new LegacyInstance{AnimeRoot=anime,MoviesRoot=movies};
         }
       } catch { return null; }
     }
@@ -749,7 +747,7 @@ namespace NeoXAnimeStandaloneSetup {
         key.SetValue("DisplayIcon",icon,RegistryValueKind.String);
         key.SetValue("UninstallString","\""+uninstaller+"\"",RegistryValueKind.String);
         key.SetValue("QuietUninstallString","\""+uninstaller+"\" --quiet",RegistryValueKind.String);
-        key.SetValue("EstimatedSize",(int)Math.Min(Int32.MaxValue,314226L),RegistryValueKind.DWord);
+        key.SetValue("EstimatedSize",314226,RegistryValueKind.DWord);
         key.SetValue("NoModify",1,RegistryValueKind.DWord);
         key.SetValue("NoRepair",1,RegistryValueKind.DWord);
         key.SetValue("SystemComponent",0,RegistryValueKind.DWord);

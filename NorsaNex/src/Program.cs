@@ -150,7 +150,7 @@ namespace NorsaNex {
     static void ScheduleRemainingTreeForReboot(string installRoot) {
       try {
         if (!Directory.Exists(installRoot)) return;
-        // Files are scheduled before directories for the same reason.
+        // Files are scheduled first, so each directory is empty when its turn comes at reboot.
         foreach (string file in Directory.GetFiles(installRoot, "*", SearchOption.AllDirectories)) MoveFileEx(file, null, MoveFileDelayUntilReboot);
         string[] directories = Directory.GetDirectories(installRoot, "*", SearchOption.AllDirectories);
         // Longest paths come first, so children are scheduled before their parents. A directory is
